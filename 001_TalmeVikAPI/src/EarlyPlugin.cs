@@ -1,0 +1,15 @@
+using BepInEx;
+
+namespace TalmeVik.API;
+
+/// <summary>Starts the stub bridge as soon as BepInEx loads this plugin.</summary>
+[BepInPlugin(Guid, "TalmeVik API Early", "1.2.0")]
+internal sealed class EarlyPlugin : BaseUnityPlugin
+{
+    public const string Guid = "__talmeVik.valheim.api.early";
+
+    private void Awake()
+    {
+        StubBridge.Start();
+    }
+}
