@@ -505,6 +505,27 @@ namespace TalmeVik.API
         }
 
         /// <summary>
+        /// The game asking for a sign's text. Offered to the provider as an input dialog;
+        /// true means it drew it and the game's own text input is skipped.
+        /// </summary>
+        internal static bool InterceptText(TextReceiver sign, string topic, int charLimit)
+        {
+            // The same guards as a pushed popup: our own fallback passes through untouched.
+            if (_passing || Providers.Current == null || !Plugin.BridgeDialogs.Value) return false;
+
+            var d = new InputDialog(sign.SetText, null, null)
+            {
+                Title = Localize(topic),
+                Value = sign.GetText(),
+                CharLimit = charLimit,
+                Vanilla = true,
+                // A provider that leaves hands the request back to the game's own text input.
+                Fallback = () => TextInput.instance.RequestText(sign, topic, charLimit),
+            };
+            return Present(d);
+        }
+
+        /// <summary>
         /// The game popping a popup. When the top dialog was opened at the
         /// current stack depth, it is the one being popped: it is closed and the
         /// game's pop is skipped.

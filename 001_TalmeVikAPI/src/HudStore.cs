@@ -213,14 +213,14 @@ namespace TalmeVik.API
             switch (kind)
             {
                 case HudOptionKind.Color:
-                    Tab = HudTab.Appearance;
+                    Tab = HudTab.Colors;
                     break;
                 case HudOptionKind.Toggle:
                 case HudOptionKind.Text:
-                    Tab = HudTab.Notices;
+                    Tab = HudTab.Behavior;
                     break;
                 default:
-                    Tab = HudTab.Gauges;
+                    Tab = HudTab.Look;
                     break;
             }
 

@@ -73,20 +73,6 @@ namespace TalmeVik.API
       Biome,
    }
 
-   public enum SlotMode
-   {
-      Stored,
-      Worn,
-      Linked,
-   }
-
-   public enum SlotPlace
-   {
-      Auto,
-      Row,
-      Doll,
-   }
-
    public enum ThemeColor
    {
       Text,
