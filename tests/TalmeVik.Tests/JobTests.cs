@@ -138,6 +138,8 @@ namespace TalmeVik.Tests
             Assert.True(UnifiedPopup.WasVisibleThisFrame());
 
             var sign = new Sign { Text = "old" };
+            new GameObject("text input").AddComponent<TextInput>();
+            Assert.False(TextInput.IsVisible());
             TextInput.instance.RequestText(sign, "Sign", 20);
             var input = Assert.IsType<InputDialog>(sink.Shown.Last());
             Assert.Equal(("old", 20), (input.Value, input.CharLimit));
