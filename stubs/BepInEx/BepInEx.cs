@@ -33,7 +33,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -43,7 +42,7 @@ namespace BepInEx
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
             if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out PluginInfo info))
             {
-                info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+                info = new PluginInfo { Metadata = meta };
             }
             info.Instance = this;
             Info = info;
@@ -58,17 +57,16 @@ namespace BepInEx
 
     public static class Paths
     {
-        public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
         public static string PluginPath { get; private set; }
         public static string PatcherPluginPath { get; private set; }
 
         internal static void SetRoot(string root)
         {
-            BepInExRootPath = Path.GetFullPath(root);
-            ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
-            PatcherPluginPath = Path.Combine(BepInExRootPath, "patchers");
+            root = Path.GetFullPath(root);
+            ConfigPath = Path.Combine(root, "config");
+            PluginPath = Path.Combine(root, "plugins");
+            PatcherPluginPath = Path.Combine(root, "patchers");
         }
     }
 }
@@ -105,17 +103,17 @@ namespace BepInEx.Bootstrap
         /// <summary>Loads every plugin dll under the plugin path and creates its plugins, in GUID order.</summary>
         public static void Start()
         {
-            var found = new List<(Type Type, BepInPlugin Meta, string File)>();
+            var found = new List<(Type Type, BepInPlugin Meta)>();
             foreach (string file in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
             {
                 foreach (Type t in Load(file).GetTypes())
                 {
                     BepInPlugin meta = t.GetCustomAttribute<BepInPlugin>();
-                    if (meta != null && !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t)) found.Add((t, meta, file));
+                    if (meta != null && !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t)) found.Add((t, meta));
                 }
             }
             found.Sort((a, b) => string.Compare(a.Meta.GUID, b.Meta.GUID));
-            foreach (var p in found) PluginInfos[p.Meta.GUID] = new PluginInfo { Metadata = p.Meta, Location = p.File };
+            foreach (var p in found) PluginInfos[p.Meta.GUID] = new PluginInfo { Metadata = p.Meta };
             var manager = new GameObject("BepInEx_Manager");
             foreach (var p in found)
             {

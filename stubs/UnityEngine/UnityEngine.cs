@@ -48,8 +48,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !this;
 
         public override int GetHashCode() => base.GetHashCode();
-
-        public override string ToString() => _name;
     }
 
     public sealed class GameObject : Object
@@ -182,8 +180,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Color c && this == c;
 
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     public struct Vector2 : IEquatable<Vector2>
@@ -209,8 +205,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Vector2 v && this == v;
 
         public override int GetHashCode() => HashCode.Combine(x, y);
-
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     public static class Mathf

@@ -166,7 +166,6 @@ public class TextInput : MonoBehaviour
 {
     public static TextInput instance { get; private set; }
 
-    private TextReceiver m_queuedSign;
     private bool m_visible;
 
     private void Awake()
@@ -178,7 +177,6 @@ public class TextInput : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RequestText(TextReceiver sign, string topic, int charLimit)
     {
-        m_queuedSign = sign;
         m_visible = true;
         Console.WriteLine("[TextInput] " + Localization.Of(topic) + ": " + sign.GetText() + " (" + charLimit + " characters)");
     }

@@ -1,11 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using BepInEx.Bootstrap;
-using BepInEx.Preloader;
 using TalmeVik.API;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 // The API's state is static and the stub bridge starts once a process: one test at a time.
@@ -38,19 +35,10 @@ namespace TalmeVik.Tests
             GC.KeepAlive(typeof(AzuEPI.API));
             Output = Capture(() =>
             {
-                Preloader.Run(Root);
-                Chainloader.Start();
-                Localization.Initialize();
-                var game = new GameObject("_GameMain");
-                game.AddComponent<MessageHud>();
-                game.AddComponent<UnifiedPopup>();
-                game.AddComponent<TextInput>();
-                game.AddComponent<Hud>();
-                Player = new GameObject("Player").AddComponent<Player>();
-                Player.m_localPlayer = Player;
-                SceneManager.LoadScene("main");
+                TalmeVik.Example.GameHost.Start(Root);
                 Frames(1.1f);
             });
+            Player = Player.m_localPlayer;
         }
 
         /// <summary>A BepInEx folder with the plugin, AzuEPI's stand-in and the stub mod; the old patcher too where asked.</summary>
