@@ -129,16 +129,18 @@ namespace TalmeVik.Tests
             Assert.Equal(1, yes);
 
             sink.Take = d => throw new InvalidOperationException("broken");
-            var game = new TextEntryPopup("Rename", "", "name", UnifiedPopup.Pop, s => true, s => UnifiedPopup.Pop());
-            UnifiedPopup.Push(game);
-            Assert.Same(game, Host.TopPopup());
-            game.sendResultCallback("x");
+            string name = null;
+            Host.Capture(() => Dialogs.Input("Rename", "old", s => name = s, validate: s => s.Length > 0));
+            var entry = Assert.IsType<TextEntryPopup>(Host.TopPopup());
+            Assert.False(entry.validationCallback(""));
+            entry.sendResultCallback("new");
+            Assert.Equal("new", name);
             Assert.Null(Host.TopPopup());
             Assert.False(Dialogs.IsOpen);
         }
 
         [Fact]
-        public void OpenDialogsAreRepresentedWhenTheirProviderLeaves()
+        public void OpenDialogsAreRepresentedWhenTheirProviderRegistersAgainOrLeaves()
         {
             var low = new DialogSink();
             var high = new DialogSink();
@@ -146,8 +148,11 @@ namespace TalmeVik.Tests
             Dialogs.Register(Owner, high, 1);
             int ok = 0;
             MessageDialog d = Dialogs.Message("Hello", "", () => ok++);
+            var again = new DialogSink();
+            Dialogs.Register(Owner, again, 1);
             Dialogs.Unregister(Owner);
             Assert.Equal(new Dialog[] { d }, high.Hidden);
+            Assert.Equal(new Dialog[] { d }, again.Hidden);
             Assert.Equal(new Dialog[] { d }, low.Shown);
             Assert.True(d.IsOpen);
 
