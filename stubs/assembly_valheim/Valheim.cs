@@ -148,10 +148,10 @@ public class MessageHud : MonoBehaviour
         Console.WriteLine("[MessageHud] Biome: " + Localization.Of(text) + (playStinger ? " (stinger)" : ""));
     }
 
-    private void AddLog(string logText)
+    private void AddLog(string text)
     {
-        m_messageLog.Add(logText);
-        Console.WriteLine("[MessageHud] log: " + logText);
+        m_messageLog.Add(text);
+        Console.WriteLine("[MessageHud] log: " + text);
     }
 }
 
