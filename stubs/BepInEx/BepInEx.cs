@@ -79,7 +79,6 @@ namespace BepInEx.Preloader
         public static void Run(string bepInExRoot)
         {
             Paths.SetRoot(bepInExRoot);
-            Directory.CreateDirectory(Paths.ConfigPath);
             if (!Directory.Exists(Paths.PatcherPluginPath)) return;
             foreach (string file in Directory.GetFiles(Paths.PatcherPluginPath, "*.dll", SearchOption.AllDirectories))
             {

@@ -138,8 +138,9 @@ public class MessageHud : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void QueueUnlockMsg(Sprite icon, string topic, string description)
     {
-        Console.WriteLine("[MessageHud] Unlock: " + Localization.Of(topic) + ": " + Localization.Of(description));
-        AddLog(Localization.Of(topic) + ": " + Localization.Of(description));
+        string line = Localization.Of(topic) + ": " + Localization.Of(description);
+        Console.WriteLine("[MessageHud] Unlock: " + line);
+        AddLog(line);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -19,9 +19,8 @@ namespace TalmeVik.Tests
     {
         public const string OldList = "Jewelcrafting,BowsBeforeHoes,BetterArchery,AdventureBackpacks,EpicLoot,Magic_Supremacy";
 
-        public static readonly string Root = Lay("inproc", early: false);
+        public static readonly string Root = Lay("inproc", early: false, "[Bridge]\nAzuEPIStubIgnore = " + OldList + "\n");
         public static string Output { get; private set; }
-        public static Player Player { get; private set; }
 
         private static bool _started;
 
@@ -29,7 +28,6 @@ namespace TalmeVik.Tests
         {
             if (_started) return;
             _started = true;
-            File.WriteAllText(Path.Combine(Root, "config", "talmeVik.valheim.api.cfg"), "[Bridge]\nAzuEPIStubIgnore = " + OldList + "\n");
             // Loaded already by the tests' own references, so the chainloader takes these and loads no second copy.
             GC.KeepAlive(typeof(Plugin));
             GC.KeepAlive(typeof(AzuEPI.API));
@@ -38,11 +36,10 @@ namespace TalmeVik.Tests
                 TalmeVik.Example.GameHost.Start(Root);
                 Frames(1.1f);
             });
-            Player = Player.m_localPlayer;
         }
 
-        /// <summary>A BepInEx folder with the plugin, AzuEPI's stand-in and the stub mod; the old patcher too where asked.</summary>
-        public static string Lay(string name, bool early)
+        /// <summary>A BepInEx folder with the plugin, AzuEPI's stand-in, the stub mod and the plugin's saved cfg; the old patcher too where asked.</summary>
+        public static string Lay(string name, bool early, string cfg)
         {
             string bin = AppContext.BaseDirectory;
             string root = Path.Combine(Path.GetTempPath(), "talmevik-tests-" + Environment.ProcessId, name, "BepInEx");
@@ -53,6 +50,7 @@ namespace TalmeVik.Tests
             File.Copy(Path.Combine(bin, "AzuExtendedPlayerInventory.dll"), Path.Combine(root, "plugins", "AzuExtendedPlayerInventory.dll"), true);
             File.Copy(Path.Combine(bin, "data", "StubMod.dll"), Path.Combine(root, "plugins", "StubMod.dll"), true);
             if (early) File.Copy(Path.Combine(bin, "data", "TalmeVik-API-Early.dll"), Path.Combine(root, "patchers", "TalmeVik-API-Early.dll"), true);
+            File.WriteAllText(Path.Combine(root, "config", "talmeVik.valheim.api.cfg"), cfg);
             return root;
         }
 
@@ -105,7 +103,7 @@ namespace TalmeVik.Tests
         public static ItemDrop.ItemData Item(string prefab)
         {
             var item = new ItemDrop.ItemData { m_dropPrefab = new GameObject(prefab) };
-            Player.GetInventory().AddItem(item);
+            Player.m_localPlayer.GetInventory().AddItem(item);
             return item;
         }
     }

@@ -249,8 +249,7 @@ namespace TalmeVik.Tests
         [Fact]
         public void TheOldPatcherHooksTheStubsAndThePluginTakesOverFromIt()
         {
-            string root = Host.Lay("early", early: true);
-            File.WriteAllText(Path.Combine(root, "config", "talmeVik.valheim.api.cfg"), "[Debug]\nVerbose = true\n");
+            string root = Host.Lay("early", early: true, "[Debug]\nVerbose = true\n");
             string output = Host.RunExample(root);
             Assert.Equal(1, output.Split('\n').Count(l => l.Contains("[Warning:TalmeVik API Early] an old copy of the TalmeVik API patcher is installed")));
             Assert.Contains("AzuEPI API stubs embedded in other mods: 8 methods routed here", output);

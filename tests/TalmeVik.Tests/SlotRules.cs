@@ -189,8 +189,7 @@ namespace TalmeVik.Tests
         [InlineData("AzuEPIStubIgnore = Jewelcrafting, StubMod", "the AzuEPI API stub in StubMod is left alone (Bridge / AzuEPIStubIgnore)")]
         public void TheCfgTurnsStubRoutingOffOrLeavesNamedModsAlone(string setting, string said)
         {
-            string root = Host.Lay("cfg" + setting.Length, early: false);
-            System.IO.File.WriteAllText(System.IO.Path.Combine(root, "config", "talmeVik.valheim.api.cfg"), "[Bridge]\n" + setting + "\n");
+            string root = Host.Lay("cfg" + setting.Length, early: false, "[Bridge]\n" + setting + "\n");
             string output = Host.RunExample(root);
             Assert.Contains(said, output);
             Assert.Contains("[Info   :Stub Mod] IsLoaded: False", output);
