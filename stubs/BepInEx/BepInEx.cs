@@ -103,9 +103,10 @@ namespace BepInEx.Bootstrap
         public static void Start()
         {
             var found = new List<(Type Type, BepInPlugin Meta)>();
-            foreach (string file in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
+            // Every dll is loaded before any is read, so one that references another plugin's dll finds it wherever it lies.
+            foreach (Assembly assembly in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).Select(Load).ToList())
             {
-                foreach (Type t in Load(file).GetTypes())
+                foreach (Type t in assembly.GetTypes())
                 {
                     BepInPlugin meta = t.GetCustomAttribute<BepInPlugin>();
                     if (meta != null && !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t)) found.Add((t, meta));

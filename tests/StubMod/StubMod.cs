@@ -1,5 +1,7 @@
 // Test data: a mod that carries its own copy of AzuEPI's API, whose methods do nothing, in all four
-// AddSlot shapes, and that also calls the installed AzuEPI directly, as a soft dependency.
+// AddSlot shapes, and that also calls the installed AzuEPI directly, as a soft dependency. Like every
+// UI mod's, one of its types derives from the API's: it registers a notice provider that hands each
+// notice back to the game.
 using System;
 using System.Collections.Generic;
 using BepInEx;
@@ -13,6 +15,7 @@ namespace StubMod
     {
         private void Awake()
         {
+            Notices.Register("test.stubmod", new GameNotices());
             Logger.LogInfo("IsLoaded: " + AzuEPI.API.IsLoaded());
             AzuEPI.API.AddSlot("StubRing", p => null, it => true, 0);
             AzuEPI.API.AddSlot("StubCape", "CapeWolf", 0);
@@ -25,6 +28,11 @@ namespace StubMod
                 Logger.LogInfo("origin of StubAmulet: " + CustomSlots.OriginOf("StubAmulet"));
             }
         }
+    }
+
+    public class GameNotices : NoticeProvider
+    {
+        public override bool Show(Notice notice) => false;
     }
 }
 

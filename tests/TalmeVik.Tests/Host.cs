@@ -36,6 +36,8 @@ namespace TalmeVik.Tests
                 TalmeVik.Example.GameHost.Start(Root);
                 Frames(1.1f);
             });
+            // The stub mod's provider hands every notice back; here the tests register their own, or none.
+            Notices.Unregister("test.stubmod");
         }
 
         /// <summary>A BepInEx folder with the plugin, AzuEPI's stand-in, the stub mod and the plugin's saved cfg; the old patcher too where asked.</summary>
