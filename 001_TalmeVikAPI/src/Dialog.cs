@@ -439,7 +439,8 @@ namespace TalmeVik.API
             // UnifiedPopup.WasVisibleThisFrame, for the rest of this frame.
             _closedFrame = Time.frameCount;
             Opened.Remove(dialog);
-            Hide(Providers.Current, dialog);
+            // Hide goes to the provider that showed it, which may not be the current one.
+            Hide(Providers.Get(dialog.Owner), dialog);
         }
 
         /// <summary>

@@ -182,7 +182,9 @@ namespace TalmeVik.API
         {
             for (int i = Items.Count - 1; i >= 0; i--)
             {
-                if (!Items[i].Alive)
+                // A provider that reads the list in Removed prunes it again from inside Drop, so the
+                // list may have shrunk below i.
+                if (i < Items.Count && !Items[i].Alive)
                 {
                     Drop(i);
                 }

@@ -20,6 +20,7 @@ namespace TalmeVik.Tests
 
         public void Dispose()
         {
+            HudElements.Unregister(Owner);
             HudElements.RemoveAll(Owner);
             HudGauges.Unregister(Owner);
             HudGauges.RemoveAll(Owner);
@@ -109,6 +110,22 @@ namespace TalmeVik.Tests
         }
 
         [Fact]
+        public void APruneSurvivesAProviderThatReadsTheListInRemoved()
+        {
+            var hud = new ReadingHud();
+            HudElements.Register(Owner, hud);
+            var a = new GameObject("a").AddComponent<RectTransform>();
+            var c = new GameObject("c").AddComponent<RectTransform>();
+            HudElements.Add(Owner, "a", "A", a);
+            HudElement b = HudElements.Add(Owner, "b", "B", new GameObject("b").AddComponent<RectTransform>());
+            HudElements.Add(Owner, "c", "C", c);
+            UnityEngine.Object.Destroy(a.gameObject);
+            UnityEngine.Object.Destroy(c.gameObject);
+            Assert.Equal(new[] { _element, b }, HudElements.Snapshot());
+            Assert.Equal(new[] { "c", "a" }, hud.Removals);
+        }
+
+        [Fact]
         public void GaugeSizesAndWarningsClamp()
         {
             HudGauge g = HudGauges.Add(Owner, "clamps", null);
@@ -155,6 +172,19 @@ namespace TalmeVik.Tests
             string log = Host.Capture(() => g = HudGauges.Add(Owner, "thrown", null));
             Assert.False(g.Hosted);
             Assert.Contains("GaugeProvider " + Owner + ": InvalidOperationException", log);
+        }
+
+        /// <summary>Redraws from the list when an element goes, as a UI mod does.</summary>
+        private sealed class ReadingHud : HudProvider
+        {
+            public readonly System.Collections.Generic.List<string> Removals = new System.Collections.Generic.List<string>();
+            public override void Added(HudElement element) { }
+
+            public override void Removed(HudElement element)
+            {
+                Removals.Add(element.Id);
+                HudElements.Snapshot();
+            }
         }
 
         private sealed class ThrowingGauges : GaugeProvider

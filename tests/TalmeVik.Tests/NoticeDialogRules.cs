@@ -161,6 +161,19 @@ namespace TalmeVik.Tests
             popup.okCallback();
             Assert.Equal(1, ok);
         }
+
+        [Fact]
+        public void AClosedDialogIsHiddenByTheProviderThatShowedIt()
+        {
+            var first = new DialogSink();
+            var later = new DialogSink();
+            Dialogs.Register(Other, first);
+            ConfirmDialog x = Dialogs.Confirm("x", "", () => { });
+            Dialogs.Register(Owner, later, 5);
+            x.Yes();
+            Assert.Equal(new Dialog[] { x }, first.Hidden);
+            Assert.Empty(later.Hidden);
+        }
     }
 
     internal static class Game
