@@ -492,7 +492,7 @@ namespace TalmeVik.API
         {
             // _passing lets our own fallback pushes reach the game untouched; without it the
             // fallback would be taken again and would loop.
-            if (_passing || Providers.Current == null || !Plugin.BridgeDialogs.Value) return false;
+            if (!Bridging) return false;
 
             var d = FromPopup(popup);
             if (d == null) return false;
@@ -511,8 +511,7 @@ namespace TalmeVik.API
         /// </summary>
         internal static bool InterceptText(TextReceiver sign, string topic, int charLimit)
         {
-            // The same guards as a pushed popup: our own fallback passes through untouched.
-            if (_passing || Providers.Current == null || !Plugin.BridgeDialogs.Value) return false;
+            if (!Bridging) return false;
 
             var d = new InputDialog(sign.SetText, null, null)
             {
@@ -650,6 +649,12 @@ namespace TalmeVik.API
         /// lets it through.
         /// </summary>
         private static bool _passing;
+
+        /// <summary>
+        /// Whether the game's own popups and text requests are offered at all: not while a
+        /// fallback passes, with nobody registered, or with Bridge/Dialogs off.
+        /// </summary>
+        private static bool Bridging => !_passing && Providers.Current != null && Plugin.BridgeDialogs.Value;
 
         private static void Pass(Action push)
         {
