@@ -10,14 +10,9 @@ namespace UnityEngine
     /// <summary>Base of every engine object; a destroyed one compares equal to null.</summary>
     public class Object
     {
-        private string _name;
         internal bool Destroyed;
 
-        public string name
-        {
-            get => _name;
-            set => _name = value;
-        }
+        public string name { get; set; }
 
         public static void Destroy(Object obj)
         {

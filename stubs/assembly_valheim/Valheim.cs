@@ -119,8 +119,6 @@ public class MessageHud : MonoBehaviour
 
     public static MessageHud instance { get; private set; }
 
-    private readonly List<string> m_messageLog = new List<string>();
-
     private void Awake()
     {
         instance = this;
@@ -151,7 +149,6 @@ public class MessageHud : MonoBehaviour
 
     private void AddLog(string text)
     {
-        m_messageLog.Add(text);
         Console.WriteLine("[MessageHud] log: " + text);
     }
 }
