@@ -526,9 +526,9 @@ namespace TalmeVik.API
         }
 
         /// <summary>
-        /// The game popping a popup. When the top dialog was opened at the
-        /// current stack depth, it is the one being popped: it is closed and the
-        /// game's pop is skipped.
+        /// The game popping a popup. When the top dialog stands for a game popup
+        /// opened at the current stack depth, it is the one being popped: it is
+        /// closed and the game's pop is skipped.
         /// </summary>
         internal static bool InterceptPop()
         {
@@ -536,9 +536,9 @@ namespace TalmeVik.API
             if (n == 0) return false;
 
             var d = Opened[n - 1];
-            // A mismatch means the game is popping one of its own popups that sits above or below
-            // ours.
-            if (d.Depth != Depth()) return false;
+            // A dialog of ours was never pushed, and a mismatch means the game is popping one of its
+            // own popups that sits above or below ours.
+            if (!d.Vanilla || d.Depth != Depth()) return false;
 
             Close(d);
             return true;

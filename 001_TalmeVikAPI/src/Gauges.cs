@@ -135,7 +135,9 @@ namespace TalmeVik.API
         /// </summary>
         public GaugeShape[] Shapes
         {
-            get => _shapes;
+            // A copy, so a caller that writes into it changes neither this gauge nor the shared
+            // AllShapes array.
+            get => (GaugeShape[])_shapes.Clone();
             set
             {
                 // The caller's array is copied, so changing it afterwards does not change the
@@ -538,6 +540,9 @@ namespace TalmeVik.API
     {
         private static GaugeProvider _fed;
 
+        /// <summary>Who registered _fed, named when it fails after another provider took over.</summary>
+        private static string _fedOwner;
+
         /// <summary>Whether someone is offering.</summary>
         public static bool HasProvider => Providers.Current != null;
 
@@ -686,6 +691,7 @@ namespace TalmeVik.API
                 Withdraw(left, Items[i]);
             }
 
+            _fedOwner = Providers.Owner;
             for (int i = 0; i < Items.Count; i++)
             {
                 Offer(now, Items[i]);
@@ -730,7 +736,7 @@ namespace TalmeVik.API
             }
             catch (Exception e)
             {
-                Plugin.Fail("GaugeProvider " + Providers.Owner, e);
+                Plugin.Fail("GaugeProvider " + _fedOwner, e);
             }
 
             // Runs even when Removed throws, so the gauge never stays marked as hosted.

@@ -15,6 +15,9 @@ namespace TalmeVik.API
         /// </summary>
         private static HudProvider _fed;
 
+        /// <summary>Who registered _fed, named when it fails after another provider took over.</summary>
+        private static string _fedOwner;
+
         /// <summary>Whether any provider is registered.</summary>
         public static bool HasProvider
         {
@@ -201,9 +204,23 @@ namespace TalmeVik.API
                 return;
             }
 
+            HudProvider left = _fed;
             _fed = now;
-            // Unlike gauges, the previous provider is not told its elements are removed when it
-            // stops being current.
+            // As with gauges, the previous provider is told its elements are removed when it stops
+            // being current, so one that is current again is not given them twice.
+            for (int i = 0; left != null && i < Items.Count; i++)
+            {
+                try
+                {
+                    left.Removed(Items[i]);
+                }
+                catch (Exception ex)
+                {
+                    Plugin.Fail("HudProvider " + _fedOwner, ex);
+                }
+            }
+
+            _fedOwner = Providers.Owner;
             if (now == null)
             {
                 return;

@@ -71,12 +71,14 @@ namespace TalmeVik.API
             }
 
             T next = best != null ? best.Provider : default;
+            // Owner follows the winning entry even when the provider object is the same, so it
+            // always names an owner that has an entry.
+            Owner = best?.Owner;
             // Comparing by reference means a re-Set of the same provider object, even with a new
-            // priority or owner, raises nothing and leaves Owner as it was.
+            // priority or owner, raises nothing.
             if (next == Current) return; // the speaker did not move
 
             Current = next;
-            Owner = best?.Owner;
             Changed?.Invoke(next);
         }
 

@@ -117,6 +117,9 @@ namespace TalmeVik.API
     {
         private static readonly List<CharacterTab> Items = new List<CharacterTab>(8);
 
+        /// <summary>How many tabs Add has made; gives each a default order of its own.</summary>
+        private static int _added;
+
         private static readonly Comparison<CharacterTab> ByOrder =
             (a, b) => a.Order.CompareTo(b.Order);
 
@@ -142,9 +145,9 @@ namespace TalmeVik.API
             if (string.IsNullOrEmpty(id)) { throw new ArgumentException("id is required", nameof(id)); }
 
             Drop(owner, id);
-            // The default order is 100 plus the number of tabs, so tabs added later sort after
-            // earlier ones unless Order is changed.
-            var tab = new CharacterTab(owner, id) { Title = title, Open = open, Order = 100 + Items.Count };
+            // The default order is 100 plus the number of tabs ever added, never reused after a
+            // removal, so tabs added later sort after earlier ones unless Order is changed.
+            var tab = new CharacterTab(owner, id) { Title = title, Open = open, Order = 100 + _added++ };
             Items.Add(tab);
             // List.Sort is not stable, so tabs of equal Order may swap places on any sort.
             Items.Sort(ByOrder);

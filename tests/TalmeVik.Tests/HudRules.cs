@@ -126,6 +126,16 @@ namespace TalmeVik.Tests
         }
 
         [Fact]
+        public void AProviderThatIsCurrentAgainHoldsEachElementOnce()
+        {
+            var low = new HudLog();
+            HudElements.Register(Owner, low);
+            HudElements.Register(Owner + ".high", new HudLog(), 1);
+            HudElements.Unregister(Owner + ".high");
+            Assert.Equal(new[] { "Added rail", "Removed rail", "Added rail" }, low.Calls.FindAll(c => c.EndsWith(" rail")));
+        }
+
+        [Fact]
         public void GaugeSizesAndWarningsClamp()
         {
             HudGauge g = HudGauges.Add(Owner, "clamps", null);

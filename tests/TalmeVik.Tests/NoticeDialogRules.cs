@@ -174,6 +174,18 @@ namespace TalmeVik.Tests
             Assert.Equal(new Dialog[] { x }, first.Hidden);
             Assert.Empty(later.Hidden);
         }
+
+        [Fact]
+        public void AGamePopBeneathOurDialogPopsTheGamePopup()
+        {
+            UnifiedPopup.Push(new WarningPopup("Game", "", null, true));
+            Dialogs.Register(Owner, new DialogSink());
+            MessageDialog ours = Dialogs.Message("Ours", "");
+            UnifiedPopup.Pop();
+            Assert.Null(Host.TopPopup());
+            Assert.True(ours.IsOpen);
+            ours.Close();
+        }
     }
 
     internal static class Game
