@@ -21,5 +21,5 @@ public static class Api
     public static bool Has(string feature) => Array.IndexOf(Features, feature) >= 0;
 
     /// <summary>This build's version.</summary>
-    public static string Version => "1.2.0";
+    public static string Version => Plugin.Version;
 }

@@ -14,7 +14,7 @@ namespace TalmeVik.API
     /// The TalmeVik shared contract. Every TalmeVik mod takes its notices, slots, tabs and
     /// settings from here, so one installed UI mod shows them all the same way.
     /// </summary>
-    [BepInPlugin("talmeVik.valheim.api", "TalmeVik API", Version)]
+    [BepInPlugin(Api.Guid, Api.Name, Version)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Version = "1.2.0";
@@ -57,7 +57,7 @@ namespace TalmeVik.API
             BridgeStubs = Config.Bind("Bridge", "AzuEPIStubs", true,
                 "Route the AzuEPI API stubs that other mods carry inside their own dll (their methods do nothing) to this API, so such a mod's AddSlot reaches the UI mod (through AzuEPI if it is installed, otherwise emulated). Needs a game restart.");
             StubIgnore = Config.Bind("Bridge", "AzuEPIStubIgnore",
-                "Jewelcrafting,BowsBeforeHoes,BetterArchery,AdventureBackpacks,EpicLoot",
+                StubBridge.DefaultIgnore,
                 "Assembly names (comma separated) of mods whose AzuEPI stub is left alone, because the UI mod already supports them itself. Remove a name to route that mod too. Needs a game restart.");
             // The bridges are given their naming callbacks before PatchAll, so patched code never
             // sees them unset.
@@ -71,15 +71,15 @@ namespace TalmeVik.API
             };
             // A saved value equal to one of these two exact lists is reset to the current default
             // list; any other value the user typed is left as it is.
-            if (StubIgnore.Value == "Jewelcrafting,BowsBeforeHoes,BetterArchery,AdventureBackpacks,EpicLoot,Backpacks,RustyBags,Hunter_Legacy,Magic_Supremacy,MagicPlugin,Wizardry"
-                || StubIgnore.Value == "Jewelcrafting,BowsBeforeHoes,BetterArchery,AdventureBackpacks,EpicLoot,Magic_Supremacy")
+            if (StubIgnore.Value == StubBridge.OldIgnore
+                || StubIgnore.Value == StubBridge.OldIgnore2)
             {
-                StubIgnore.Value = "Jewelcrafting,BowsBeforeHoes,BetterArchery,AdventureBackpacks,EpicLoot";
+                StubIgnore.Value = StubBridge.DefaultIgnore;
             }
             Verbose = Config.Bind("Debug", "Verbose", false, "Log every routed notice and dialog.");
 
             SceneManager.activeSceneChanged += OnScene;
-            _harmony = new Harmony("talmeVik.valheim.api");
+            _harmony = new Harmony(Api.Guid);
             // Patches every Harmony class in this assembly, including the MessageHud patches that
             // call Notices.Intercept.
             _harmony.PatchAll(typeof(Plugin).Assembly);
@@ -116,7 +116,7 @@ namespace TalmeVik.API
             PluginInfo info;
             // A registered entry whose Instance is destroyed counts as absent too.
             bool there = Chainloader.PluginInfos.TryGetValue(
-                "Azumatt.AzuExtendedPlayerInventory", out info) && info.Instance;
+                AzuBridge.Guid, out info) && info.Instance;
             if (!there)
             {
                 // Clear runs only when something is bound, so an absent AzuEPI costs one lookup a
