@@ -56,7 +56,7 @@ namespace TalmeVik.API
         /// List order is registration order, and Find returns the first match, so a re-added claim
         /// moves to the end and loses ties it used to win.
         /// </summary>
-        private static readonly System.Collections.Generic.List<ContainerDock> Items = new System.Collections.Generic.List<ContainerDock>(4);
+        private static readonly List<ContainerDock> Items = new List<ContainerDock>(4);
 
         public static IReadOnlyList<ContainerDock> All => Items;
 

@@ -611,9 +611,9 @@ namespace TalmeVik.API
         /// Takes an owner's open dialogs down, oldest first, so they can be
         /// presented again.
         /// </summary>
-        private static System.Collections.Generic.List<Dialog> Release(string owner)
+        private static List<Dialog> Release(string owner)
         {
-            System.Collections.Generic.List<Dialog> orphans = null;
+            List<Dialog> orphans = null;
 
             // Walks backwards for RemoveAt; Insert(0) undoes the reverse walk so orphans keep
             // oldest-first order.
@@ -627,14 +627,14 @@ namespace TalmeVik.API
                 // Hide goes to this owner's provider, which may not be the current one.
                 Hide(Providers.Get(owner), d);
 
-                if (orphans == null) orphans = new System.Collections.Generic.List<Dialog>(2);
+                if (orphans == null) orphans = new List<Dialog>(2);
                 orphans.Insert(0, d);
             }
 
             return orphans;
         }
 
-        private static void Replace(System.Collections.Generic.List<Dialog> orphans)
+        private static void Replace(List<Dialog> orphans)
         {
             if (orphans == null) return;
 
@@ -678,8 +678,8 @@ namespace TalmeVik.API
         private static readonly List<Dialog> Opened = new List<Dialog>(2);
 
         // The game's popup stack, read for the depth a dialog was opened at.
-        private static readonly AccessTools.FieldRef<UnifiedPopup, System.Collections.Generic.Stack<PopupBase>> Stack =
-            AccessTools.FieldRefAccess<UnifiedPopup, System.Collections.Generic.Stack<PopupBase>>("popupStack");
+        private static readonly AccessTools.FieldRef<UnifiedPopup, Stack<PopupBase>> Stack =
+            AccessTools.FieldRefAccess<UnifiedPopup, Stack<PopupBase>>("popupStack");
         private static readonly System.Reflection.FieldInfo Instance =
             AccessTools.Field(typeof(UnifiedPopup), "instance");
         private static int _closedFrame = -1;

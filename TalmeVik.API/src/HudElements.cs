@@ -199,7 +199,7 @@ namespace TalmeVik.API
             HudProvider now = Providers.Current;
             // When the current provider is unchanged, nothing is re-offered, so a provider never
             // gets Added twice for the same element.
-            if ((object)now == (object)_fed)
+            if (now == _fed)
             {
                 return;
             }

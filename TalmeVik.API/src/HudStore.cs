@@ -224,10 +224,9 @@ namespace TalmeVik.API
                     break;
             }
 
-            bool ok;
             // An invalid default falls back to the kind's neutral value, so Default always parses
             // and Load cannot throw.
-            Default = Normalize(value, out ok) ?? Fallback();
+            Default = Normalize(value, out _) ?? Fallback();
             Load(Default);
         }
 

@@ -77,7 +77,7 @@ internal static class StubBridge
     public static int Patched => _old != null ? Old<int>("get_Patched") : Done.Count;
 
     private static Type _old;
-    private static System.Action _wake;
+    private static Action _wake;
     private static bool _off;
 
     /// <summary>
@@ -148,7 +148,7 @@ internal static class StubBridge
     }
 
     /// <summary>Runs <paramref name="wake"/> whenever a stub call is queued.</summary>
-    public static void Listen(System.Action wake)
+    public static void Listen(Action wake)
     {
         if (_old != null) { _old.GetField("Wake", BindingFlags.Public | BindingFlags.Static)?.SetValue(null, wake); return; }
         _wake = wake;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using TalmeVik.API;
@@ -97,7 +98,7 @@ namespace TalmeVik.Tests
         public static PopupBase TopPopup()
         {
             var instance = (UnifiedPopup)HarmonyLib.AccessTools.Field(typeof(UnifiedPopup), "instance").GetValue(null);
-            var stack = HarmonyLib.AccessTools.FieldRefAccess<UnifiedPopup, System.Collections.Generic.Stack<PopupBase>>("popupStack")(instance);
+            var stack = HarmonyLib.AccessTools.FieldRefAccess<UnifiedPopup, Stack<PopupBase>>("popupStack")(instance);
             return stack.Count > 0 ? stack.Peek() : null;
         }
 
@@ -120,7 +121,7 @@ namespace TalmeVik.Tests
     /// <summary>Shows every notice it is given where <see cref="Take"/> says so.</summary>
     internal sealed class NoticeSink : NoticeProvider
     {
-        public readonly System.Collections.Generic.List<Notice> Seen = new System.Collections.Generic.List<Notice>();
+        public readonly List<Notice> Seen = new List<Notice>();
         public Func<Notice, bool> Take = n => true;
 
         public override bool Show(Notice notice)
@@ -133,8 +134,8 @@ namespace TalmeVik.Tests
     /// <summary>Shows every dialog it is given where <see cref="Take"/> says so.</summary>
     internal sealed class DialogSink : DialogProvider
     {
-        public readonly System.Collections.Generic.List<Dialog> Shown = new System.Collections.Generic.List<Dialog>();
-        public readonly System.Collections.Generic.List<Dialog> Hidden = new System.Collections.Generic.List<Dialog>();
+        public readonly List<Dialog> Shown = new List<Dialog>();
+        public readonly List<Dialog> Hidden = new List<Dialog>();
         public Func<Dialog, bool> Take = d => true;
 
         public override bool Show(Dialog dialog)
@@ -148,7 +149,7 @@ namespace TalmeVik.Tests
 
     internal sealed class HudLog : HudProvider
     {
-        public readonly System.Collections.Generic.List<string> Calls = new System.Collections.Generic.List<string>();
+        public readonly List<string> Calls = new List<string>();
         public override void Added(HudElement element) => Calls.Add("Added " + element.Id);
         public override void Updated(HudElement element) => Calls.Add("Updated " + element.Id);
         public override void Removed(HudElement element) => Calls.Add("Removed " + element.Id);
@@ -156,7 +157,7 @@ namespace TalmeVik.Tests
 
     internal sealed class GaugeLog : GaugeProvider
     {
-        public readonly System.Collections.Generic.List<string> Calls = new System.Collections.Generic.List<string>();
+        public readonly List<string> Calls = new List<string>();
         private readonly bool _accept;
         public GaugeLog(bool accept) => _accept = accept;
         public override bool Added(HudGauge gauge) { Calls.Add("Added " + gauge.Id); return _accept; }
@@ -167,7 +168,7 @@ namespace TalmeVik.Tests
     /// <summary>Keeps the Stored slots' items, as a UI mod does.</summary>
     internal sealed class SlotStore : SlotProvider
     {
-        public readonly System.Collections.Generic.Dictionary<string, ItemDrop.ItemData> Items = new System.Collections.Generic.Dictionary<string, ItemDrop.ItemData>();
+        public readonly Dictionary<string, ItemDrop.ItemData> Items = new Dictionary<string, ItemDrop.ItemData>();
         public override void Added(SlotDef slot) { }
         public override ItemDrop.ItemData Get(SlotDef slot) => Items.TryGetValue(slot.Key, out var item) ? item : null;
         public override bool Set(SlotDef slot, ItemDrop.ItemData item) { Items[slot.Key] = item; return true; }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using TalmeVik.API;
 using UnityEngine;
 using Xunit;
@@ -187,7 +188,7 @@ namespace TalmeVik.Tests
         /// <summary>Redraws from the list when an element goes, as a UI mod does.</summary>
         private sealed class ReadingHud : HudProvider
         {
-            public readonly System.Collections.Generic.List<string> Removals = new System.Collections.Generic.List<string>();
+            public readonly List<string> Removals = new List<string>();
             public override void Added(HudElement element) { }
 
             public override void Removed(HudElement element)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
@@ -48,7 +49,7 @@ namespace TalmeVik.Tests
             Plugin.Verbose.Value = true;
             var info = Chainloader.PluginInfos[Api.Guid];
             UnityEngine.Object.Destroy(info.Instance);
-            Assert.DoesNotContain("talmeVik.valheim.api", (System.Collections.Generic.IEnumerable<string>)Harmony.GetPatchInfo(show)?.Owners ?? new string[0]);
+            Assert.DoesNotContain("talmeVik.valheim.api", (IEnumerable<string>)Harmony.GetPatchInfo(show)?.Owners ?? new string[0]);
             new GameObject("again").AddComponent(typeof(Plugin));
             Assert.True(Plugin.Verbose.Value);
             Plugin.Verbose.Value = false;
@@ -197,7 +198,7 @@ namespace TalmeVik.Tests
             Assert.Same(ring, CustomSlots.Get(Owner, "pouch"));
 
             ItemDrop.ItemData cape = Host.Item("Cape");
-            var seen = new System.Collections.Generic.List<string>();
+            var seen = new List<string>();
             CustomSlots.Add(Owner, new SlotDef("cape")
             {
                 Mode = SlotMode.Linked,

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using TalmeVik.API;
 using UnityEngine;
@@ -104,7 +105,7 @@ namespace TalmeVik.Tests
             input.Cancel();
             Assert.Equal(1, submitted);
 
-            var picked = new System.Collections.Generic.List<int>();
+            var picked = new List<int>();
             ChoiceDialog choice = Dialogs.Choose("Pick", "", new DialogButton("A", () => picked.Add(0)), new DialogButton("B", () => picked.Add(1)), new DialogButton("C", () => picked.Add(2)));
             choice.Choose(7);
             Assert.True(choice.IsOpen);
