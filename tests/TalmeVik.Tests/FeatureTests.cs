@@ -12,12 +12,12 @@ using Xunit;
 
 namespace TalmeVik.Tests
 {
-    /// <summary>One short test a job of the plugin, driven the way the host, the game or a mod drives it.</summary>
-    public sealed class JobTests : IDisposable
+    /// <summary>One short test for each feature of the plugin, driven the way the host, the game or a mod drives it.</summary>
+    public sealed class FeatureTests : IDisposable
     {
-        private const string Owner = "test.jobs";
+        private const string Owner = "test.features";
 
-        public JobTests() => Host.Start();
+        public FeatureTests() => Host.Start();
 
         public void Dispose()
         {
