@@ -165,20 +165,7 @@ namespace TalmeVik.API
         {
             HudElement e = Items[i];
             Items.RemoveAt(i);
-            HudProvider p = Providers.Current;
-            if (p == null)
-            {
-                return;
-            }
-
-            try
-            {
-                p.Removed(e);
-            }
-            catch (Exception ex)
-            {
-                Plugin.Fail("HudProvider " + Providers.Owner, ex);
-            }
+            Withdraw(Providers.Current, e, Providers.Owner);
         }
 
         private static void Prune()
@@ -210,14 +197,7 @@ namespace TalmeVik.API
             // being current, so one that is current again is not given them twice.
             for (int i = 0; left != null && i < Items.Count; i++)
             {
-                try
-                {
-                    left.Removed(Items[i]);
-                }
-                catch (Exception ex)
-                {
-                    Plugin.Fail("HudProvider " + _fedOwner, ex);
-                }
+                Withdraw(left, Items[i], _fedOwner);
             }
 
             _fedOwner = Providers.Owner;
@@ -230,6 +210,24 @@ namespace TalmeVik.API
             for (int i = 0; i < Items.Count; i++)
             {
                 Notify(now, Items[i]);
+            }
+        }
+
+        /// <summary>Tells <paramref name="p"/> the element is removed; a failure names <paramref name="owner"/>.</summary>
+        private static void Withdraw(HudProvider p, HudElement e, string owner)
+        {
+            if (p == null)
+            {
+                return;
+            }
+
+            try
+            {
+                p.Removed(e);
+            }
+            catch (Exception ex)
+            {
+                Plugin.Fail("HudProvider " + owner, ex);
             }
         }
 
